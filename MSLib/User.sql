@@ -1,0 +1,5 @@
+CREATE TABLE Users (
+    UserNo INTEGER PRIMARY KEY,
+    UserID VARCHAR(50) NOT NULL,
+    Password VARCHAR(50)
+);
