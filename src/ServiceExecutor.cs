@@ -373,7 +373,7 @@ namespace ServiceExecutor
             a_strInstallPath = MSInfoManager.Path;
             a_strDBVersion = MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "DBVersion");
             
-            saDBFile = a_strInstallPath + "system\\" + a_strDBVersion + ".mdb";
+            saDBFile = a_strInstallPath + "System\\" + a_strDBVersion + ".mdb";
 
             a_clsAdapter.CreateDBWithFullPath(saDBFile);
      
