@@ -19,8 +19,8 @@ namespace ServiceExecutor
 
             ShowInTaskbar = false;
             FormBorderStyle = FormBorderStyle.None;
-            WindowState = FormWindowState.Minimized;
-            Opacity = 0;
+            StartPosition = FormStartPosition.Manual;
+            Location = new System.Drawing.Point(-32000, -32000);
         }
 
         protected override void OnLoad(EventArgs e)
