@@ -38,21 +38,26 @@ namespace MSLib.MSInfo
                     nSection = listLines.Count - 1;
                 }
 
-                int nInsert = nSection + 1;
-                for (int i = nSection + 1; i < listLines.Count && !IsSection(listLines[i]); i++)
+                int nInsert = nSection + 1, nKey = -1;
+                for (int i = nSection + 1; i < listLines.Count && !IsSection(listLines[i]) && nKey < 0; i++)
                 {
                     if (IsKey(listLines[i], strKey))
                     {
-                        listLines[i] = strKey + "=" + strValue;
-                        File.WriteAllLines(IniFilePath, listLines);
-                        return;
+                        nKey = i;
                     }
-                    if (listLines[i].Trim().Length > 0)
+                    else if (listLines[i].Trim().Length > 0)
                     {
                         nInsert = i + 1;
                     }
                 }
-                listLines.Insert(nInsert, strKey + "=" + strValue);
+                if (nKey >= 0)
+                {
+                    listLines[nKey] = strKey + "=" + strValue;
+                }
+                else
+                {
+                    listLines.Insert(nInsert, strKey + "=" + strValue);
+                }
                 File.WriteAllLines(IniFilePath, listLines);
             }
         }

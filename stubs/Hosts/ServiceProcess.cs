@@ -26,7 +26,7 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ServiceTable.Find(ServiceName)[ServiceTable.State]); }
+            get { return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), ServiceTable.Find(ServiceTable.Rows(), ServiceName)[ServiceTable.State]); }
         }
 
         public void Start()

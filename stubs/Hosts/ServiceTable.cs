@@ -21,9 +21,9 @@ namespace System.ServiceProcess
             return File.ReadAllLines(FilePath).Where(l => l.Trim().Length > 0).Select(l => l.Split('|')).ToArray();
         }
 
-        public static string[] Find(string strName)
+        public static string[] Find(string[][] rows, string strName)
         {
-            string[] row = Rows().FirstOrDefault(r => string.Equals(r[0], strName, StringComparison.OrdinalIgnoreCase));
+            string[] row = rows.FirstOrDefault(r => string.Equals(r[0], strName, StringComparison.OrdinalIgnoreCase));
             if (row == null)
             {
                 throw new InvalidOperationException("Service " + strName + " was not found on computer '.'.");
@@ -34,8 +34,7 @@ namespace System.ServiceProcess
         public static void Set(string strName, int nColumn, string strValue)
         {
             string[][] rows = Rows();
-            string[] row = Find(strName);
-            rows.First(r => r[0] == row[0])[nColumn] = strValue;
+            Find(rows, strName)[nColumn] = strValue;
             File.WriteAllLines(FilePath, rows.Select(r => string.Join("|", r)));
         }
     }
