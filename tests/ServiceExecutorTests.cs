@@ -141,7 +141,8 @@ public class ServiceExecutorTests : IDisposable
 
     static string[] States()
     {
-        return m_astrServices.Select(s => Table().First(r => r[0] == s)[1]).ToArray();
+        string[][] table = Table();
+        return m_astrServices.Select(s => table.First(r => r[0] == s)[1]).ToArray();
     }
 
     [Fact]
