@@ -60,7 +60,7 @@ namespace ServiceExecutor
                             case ServiceControllerStatus.PausePending:
                             case ServiceControllerStatus.Paused:
                                 sc.Start();
-                                sc.WaitForStatus(ServiceControllerStatus.Running);
+                                sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 60));
                                 break;
                         }
                     }

@@ -84,7 +84,7 @@ public class ServiceExecutorTests : IDisposable
         {
             try
             {
-                using (TcpClient client = new TcpClient("127.0.0.1", 7998))
+                using (TcpClient client = new TcpClient("127.0.0.1", 7998) { ReceiveTimeout = 90000 })
                 {
                     byte[] arrData = Encoding.ASCII.GetBytes(strCmd);
                     client.GetStream().Write(arrData, 0, arrData.Length);
@@ -222,12 +222,13 @@ public class ServiceExecutorTests : IDisposable
     }
 
     [Fact]
-    public void StartStartsTheOthersWhenAServiceIsMissing()
+    public void StartStartsTheOthersWhenAServiceIsMissingOrFails()
     {
-        File.WriteAllLines(m_strPath + "ServiceTable.txt", Table().Where(r => r[0] != SystemControl.m_strMasterServiceName).Select(r => string.Join("|", r)));
+        // Master is not installed; Watchdog has no program, falls back to Stopped and is waited for 60 s at most.
+        File.WriteAllLines(m_strPath + "ServiceTable.txt", Table().Where(r => r[0] != SystemControl.m_strMasterServiceName).Select(r => r[0] == SystemControl.m_strWatchdogServiceName ? r[0] + "|Stopped|Automatic|" : string.Join("|", r)));
         StartProgram();
         Send("/start");
-        Assert.All(Table(), r => Assert.Equal("Running", r[1]));
+        Assert.Equal(new[] { "Stopped", "Running", "Running" }, Table().Select(r => r[1]));
     }
 
     [Fact]

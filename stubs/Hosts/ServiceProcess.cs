@@ -1,6 +1,7 @@
 // Stand-in for System.ServiceProcess (the Windows Service Control Manager), which Mono does not
-// implement: services are the rows of ServiceTable. A started service runs at once; a stopped one
-// stops at once, but for one left StopPending in the table, which hangs as a service that does not answer.
+// implement: services are the rows of ServiceTable. A started service runs at once, but for one with no
+// PathName, whose program ends as it starts, which falls back to Stopped; a stopped one stops at once, but for
+// one left StopPending in the table, which hangs as a service that does not answer.
 using System.Threading;
 
 namespace System.ServiceProcess
@@ -31,7 +32,8 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            ServiceTable.Set(ServiceName, ServiceTable.State, ServiceControllerStatus.Running.ToString());
+            bool isMissing = ServiceTable.Find(ServiceTable.Rows(), ServiceName)[ServiceTable.PathName] == "";
+            ServiceTable.Set(ServiceName, ServiceTable.State, (isMissing ? ServiceControllerStatus.Stopped : ServiceControllerStatus.Running).ToString());
         }
 
         public void Stop()
