@@ -496,9 +496,10 @@ namespace ServiceExecutor
             
             while (m_isStart)
             {
+                Socket hCommSock = null;
                 try
                 {
-                    Socket hCommSock = m_hSock.Accept();
+                    hCommSock = m_hSock.Accept();
                     if ((ReceiveByteCount = hCommSock.Receive(arrData, arrData.Length - 1, SocketFlags.None)) > 0)
                     {
                         arrData[ReceiveByteCount] = 0;
@@ -513,6 +514,11 @@ namespace ServiceExecutor
                 catch (Exception ec)
                 {
                     Debug.WriteLine("[ServiceExcute]" + ec.Message);
+                    if (hCommSock != null)
+                    {
+                        hCommSock.Close();
+                        continue;
+                    }
                     if (m_hSock != null)
                     {
                         m_hSock.Close();

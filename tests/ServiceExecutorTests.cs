@@ -163,6 +163,11 @@ public class ServiceExecutorTests : IDisposable
         StartProgram();
         Send("/update:auto");
         Assert.Equal("Y", MSInfoManager.IniReadValue(MSInfoManager.UpdateSession, "AutoRun"));
+        // A client that resets its connection leaves the server serving.
+        Socket hSock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        hSock.Connect("127.0.0.1", 7998);
+        hSock.LingerState = new LingerOption(true, 0);
+        hSock.Close();
         Send("/update:manual");
         Assert.Equal("N", MSInfoManager.IniReadValue(MSInfoManager.UpdateSession, "AutoRun"));
     }
