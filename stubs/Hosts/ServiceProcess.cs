@@ -44,11 +44,6 @@ namespace System.ServiceProcess
             }
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
-        {
-            WaitForStatus(desiredStatus, TimeSpan.MaxValue);
-        }
-
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime dtStart = DateTime.UtcNow;
