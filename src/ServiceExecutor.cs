@@ -152,11 +152,11 @@ namespace ServiceExecutor
         {
             foreach (Process proc in Process.GetProcessesByName(strProcName))
             {
-                int handle = (int)proc.MainWindowHandle;
+                IntPtr handle = proc.MainWindowHandle;
                
-                SystemControl.ShowWindow((IntPtr)handle, 1);
-                BringWindowToTop((IntPtr)handle);
-                SetForegroundWindow((IntPtr)handle);
+                ShowWindow(handle, 1);
+                BringWindowToTop(handle);
+                SetForegroundWindow(handle);
                 
                 return 0;
             }
@@ -503,8 +503,7 @@ namespace ServiceExecutor
                     if ((ReceiveByteCount = hCommSock.Receive(arrData, arrData.Length - 1, SocketFlags.None)) > 0)
                     {
                         arrData[ReceiveByteCount] = 0;
-                        System.Text.Encoding encAscii = System.Text.Encoding.ASCII;
-                        string strCmd = encAscii.GetString(arrData, 0, ReceiveByteCount);
+                        string strCmd = Encoding.ASCII.GetString(arrData, 0, ReceiveByteCount);
 
                         System.Diagnostics.Debug.WriteLine(string.Format("[ServiceExcute] ---> RunServer Args[0] : {0}", strCmd));
                         DoAction(strCmd);
