@@ -108,8 +108,8 @@ namespace ServiceExecutor
                 
                 string saQuery = String.Format("SELECT PathName FROM Win32_Service WHERE Name='{0}'", strServiceName.Replace("\\", "\\\\").Replace("'", "\\'"));
 
-                ManagementObjectSearcher oDBMS = new ManagementObjectSearcher(saQuery);
-                ManagementObjectCollection oList = oDBMS.Get();
+                ManagementObjectSearcher oSearcher = new ManagementObjectSearcher(saQuery);
+                ManagementObjectCollection oList = oSearcher.Get();
 
                 foreach (ManagementObject obj in oList)
                 {
@@ -130,10 +130,10 @@ namespace ServiceExecutor
         {
             try
             {
-                string strProcName = strPathName.Substring(strPathName.LastIndexOf("\\") + 1);
-                string strProcName2 = strProcName.Substring(0, strProcName.LastIndexOf("."));
+                string strExeName = strPathName.Substring(strPathName.LastIndexOf("\\") + 1);
+                string strProcName = strExeName.Substring(0, strExeName.LastIndexOf("."));
 
-                Process[] processes = Process.GetProcessesByName(strProcName2);
+                Process[] processes = Process.GetProcessesByName(strProcName);
                 foreach (Process process in processes)
                 {
                     process.Kill();
